@@ -142,7 +142,7 @@ namespace GALMETO.Audio
             bool far = Vector3.Distance(position, ListenerPosition) > distantThreshold;
             // Size 0 gives volume 0.5, size 1 gives 0.7, and size 2.5 or more gives 1. Only a
             // negative size reaches the 0.4 floor.
-            Play(far ? SfxId.Boom : SfxId.Explosion, position, Mathf.Clamp(0.5f + size * 0.2f, 0.4f, 1f),
+            Play(far ? SfxId.DistantBoom : SfxId.Explosion, position, Mathf.Clamp(0.5f + size * 0.2f, 0.4f, 1f),
                 pitchJitter: 0.15f, delayByDistance: far);
         }
 

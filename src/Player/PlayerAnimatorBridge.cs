@@ -94,8 +94,7 @@ namespace GALMETO.Player
             // No Animator: shots topple the model forward, everything else
             // goes over backward.
             var shot = cause == DeathCause.Gunfire ||
-                       cause == DeathCause.Sniper ||
-                       cause == DeathCause.Turret;
+                       cause == DeathCause.Sniper;
             StartCoroutine(Topple(shot ? 1f : -1f));
         }
 

@@ -150,7 +150,7 @@ namespace GALMETO.UI
                 : 0f;
             _healthFill.fillAmount = game.Player.Health.Health01;
 
-            bool warning = game.CurrentState == GameState.Driving && game.Zone == CorridorZone.Warning;
+            bool warning = game.CurrentState == GameManager.State.Running && game.Zone == CorridorZone.Warning;
             _warning.text = warning
                 ? $"RETURN TO THE ASSAULT LINE!  {game.DesertionCountdown:0.0}s"
                 : "";
