@@ -4,6 +4,9 @@ using UnityEngine;
 using UnityPlayer;
 using Xunit;
 
+// The engine stand-in is one static world, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GALMETO.Tests
 {
     /// <summary>Drives the game as the host does: boot a build scene, then typed commands.</summary>
