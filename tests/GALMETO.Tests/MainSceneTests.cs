@@ -153,5 +153,141 @@ namespace GALMETO.Tests
             Assert.Equal(Layout(copies[0]), Layout(copies[1]));
             Play.NoErrors();
         }
+
+        [Fact]
+        public void Job08_Maps_EachGetsItsThemeAtmosphereLandmarkAndObjective()
+        {
+            var covers = new HashSet<string>();
+            foreach (MapId map in System.Enum.GetValues(typeof(MapId)))
+            {
+                Start(map);
+                var definition = MapDirector.Instance.Definition;
+                Assert.Equal(map, definition.Id);
+                Assert.Equal(definition.FogColor, RenderSettings.fogColor);
+                Assert.Equal(definition.SunColor, Play.Find<Light>().color);
+                Assert.Equal(new Vector3(0f, 0f, 320f), Play.Find<HorizonLandmark>().transform.position);
+                Assert.Contains("Objective: " + MapTexts.Get(map).TargetName, Play.Screen);
+                // The chunks are dressed with this map's props.
+                string cover = definition.Theme.CoverProps[0].name;
+                Assert.Contains(Play.Find<ChunkSpawner>().GetComponentsInChildren<Transform>(), t => t.name == cover + "(Clone)");
+                covers.Add(cover);
+            }
+            Assert.Equal(4, covers.Count);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job16_Desertion_WarnsPastTheEdgeOrBehindTheBest_ShootsAfterTheGrace_OrAtOnceFarOut()
+        {
+            Start();
+            var vignette = Hud("Vignette");
+            Play.Do("hold d", "wait 2.3");
+            Assert.Matches(@"RETURN TO THE ASSAULT LINE!  2\.\ds", Play.Screen);
+            Assert.True(vignette.color.a >= 0.1f);
+
+            Play.Do("release d", "hold a", "wait 0.9", "release a");
+            Assert.DoesNotContain("RETURN", Play.Screen);
+
+            // 20 m behind the best warns too, and staying there the grace out gets him shot.
+            Play.Do("hold s", "wait 3.7");
+            Assert.Contains("RETURN TO THE ASSAULT LINE!", Play.Screen);
+            Play.Do("wait 2.5");
+            Assert.True(Player.Health.IsDead);
+            Play.Do("wait 1.2");
+            Assert.Contains("Shot for desertion by your own lines", Play.Screen);
+
+            // Running out past 17 m is shot on the spot, well inside the grace.
+            Start();
+            Play.Do("hold d", "wait 3.2");
+            Assert.Equal(DeathCause.Desertion, Player.Health.Cause);
+            Assert.Equal(CorridorZone.Lethal, Game.Zone);
+            Assert.True(Game.DesertionCountdown > 1f);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job18_Hud_ShowsDistanceBestAndBars_AndFlashesRedOnDamage()
+        {
+            Start();
+            Play.Do("hold w", "hold leftShift", "wait 1");
+            Assert.Contains($"{Game.Stats.Distance:0} m", Play.Screen);
+            Assert.Contains($"Best: {Game.Stats.Distance:0} m", Play.Screen);
+            Assert.Equal(Player.Motor.Stamina01, Hud("Fill", "Stamina").fillAmount);
+            Assert.True(Hud("Fill", "Stamina").fillAmount < 0.85f);
+
+            Player.Health.TakeDamage(new DamageInfo(25f, DeathCause.Gunfire, Player.AimPosition));
+            Play.Do("wait 0.02");
+            Assert.Equal(0.75f, Hud("Fill", "Health").fillAmount);
+            Assert.True(Hud("Vignette").color.a > 0.45f);
+            Play.Do("wait 0.6");
+            Assert.Equal(0f, Hud("Vignette").color.a);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job19_Milestones_EachLiberatedOnceWithPraiseAndAWhistle_NamedForTheMap()
+        {
+            Start(MapId.Farm);
+            Play.Do("hold w", "wait 0.5");
+            Player.Motor.Warp(new Vector3(0f, 0f, 100.5f));
+            Assert.Contains("Sfx_OfficerWhistle", Clips("wait 0.1"));
+            Assert.Contains("OUTER KARTOSHKINO LIBERATED!", Play.Screen);
+            Assert.Contains("The Motherland is proud. Keep going.", Play.Screen);
+
+            // Crossing it again neither names nor whistles it twice.
+            Play.Do("wait 3.2");
+            Player.Motor.Warp(new Vector3(0f, 0f, 99f));
+            Play.Do("wait 0.1");
+            Player.Motor.Warp(new Vector3(0f, 0f, 101f));
+            Assert.DoesNotContain("Sfx_OfficerWhistle", Clips("wait 0.1"));
+            Assert.DoesNotContain("LIBERATED", Play.Screen);
+            Assert.Equal(1, Game.MilestonesReached);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job20_DeathAndRestart_TopplesThenShowsTheDeathScreen_RReloadsAtFullSpeed()
+        {
+            Start();
+            var model = Player.GetComponentInChildren<PlayerAnimatorBridge>().transform;
+            Play.Do("hold w", "wait 0.5", "release w");
+            // Past the first milestone and out beyond 17 m at once.
+            Player.Motor.Warp(new Vector3(17.5f, 0f, 100.5f));
+            Play.Do("wait 1");
+            Assert.True(Quaternion.Angle(Quaternion.identity, model.localRotation) > 80f);
+            Assert.DoesNotContain("KILLED IN ACTION", Play.Screen);
+
+            // R is not read until the death screen shows.
+            Play.Do("tap r", "wait 0.3");
+            Assert.Contains("KILLED IN ACTION", Play.Screen);
+            Assert.Contains($"Shot for desertion by your own lines / You advanced {Game.Stats.Distance:0} m / NEW RECORD! / Last liberated: Tram Stop 14 / " +
+                            "<i>Krasnoruinsk thanks you. It could not say so in person.</i>", Play.Screen);
+
+            var dead = Game;
+            Time.timeScale = 0.2f;
+            Play.Do("tap r", "wait 0.1");
+            Assert.NotSame(dead, Game);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(Player.transform.position.magnitude < 0.01f);
+            Assert.False(Player.Health.IsDead);
+            Assert.DoesNotContain("KILLED IN ACTION", Play.Screen);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job21_Record_ShownOnTheNextRun_AndAfterRestartingTheHost()
+        {
+            Start();
+            Play.Do("hold w", "wait 1.5", "release w", "hold d", "wait 3.2", "release d", "wait 1.3");
+            string best = $"Best: {Game.Stats.Distance:0} m";
+            Assert.Contains("NEW RECORD!", Play.Screen);
+
+            Play.Do("tap r", "wait 0.1");
+            Assert.Contains("0 m\n" + best, Play.Screen);
+            Start(keepRecord: true);
+            Assert.Contains(best, Play.Screen);
+            Start();
+            Assert.Contains("Best: 0 m", Play.Screen);
+        }
     }
 }
