@@ -74,7 +74,7 @@ namespace GALMETO.Core
             for (int i = 0; i < spots.Length; i++)
             {
                 float side = i % 2 == 0 ? -1f : 1f;
-                spots[i] = Node("Body Spot", root, WreckSpot + new Vector3(side * 3f, 0f, i < 2 ? 2f : -2.5f)).transform;
+                spots[i] = Node("Body Spot", root, WreckSpot + new Vector3(side * 3.5f, 0f, i < 2 ? 2.5f : -3f)).transform;
                 spots[i].rotation = Quaternion.Euler(0f, i * 97f, 0f);
             }
             var intro = Node("ArrivalIntro", root, Vector3.zero).AddComponent<ArrivalIntro>();
