@@ -60,6 +60,10 @@ namespace GALMETO.Core
             box.size = size;
         }
 
+        /// <summary>Corner i (0..3) of a square of half side d, at height y.</summary>
+        private static Vector3 Corner(int i, float d, float y) =>
+            new Vector3(i < 2 ? -d : d, y, i % 2 == 0 ? -d : d);
+
         private static LineRenderer Line(string name, Transform parent, float width)
         {
             var line = Node(name, parent, Vector3.zero).AddComponent<LineRenderer>();
@@ -155,8 +159,8 @@ namespace GALMETO.Core
             var nest = Threat<SniperNest>("SniperNest", templates);
             for (int i = 0; i < 4; i++)
             {
-                Prim(PrimitiveType.Cube, "Leg", nest.transform, new Vector3(i < 2 ? -0.8f : 0.8f, 2f, i % 2 == 0 ? -0.8f : 0.8f),
-                    new Vector3(0.15f, 4f, 0.15f), _metal, solid: true);
+                Prim(PrimitiveType.Cube, "Leg", nest.transform, Corner(i, 0.8f, 2f), new Vector3(0.15f, 4f, 0.15f),
+                    _metal, solid: true);
             }
             Prim(PrimitiveType.Cube, "Platform", nest.transform, new Vector3(0f, 4.1f, 0f), new Vector3(2f, 0.2f, 2f),
                 _metal, solid: true);
@@ -177,8 +181,7 @@ namespace GALMETO.Core
             var rotors = new Transform[4];
             for (int i = 0; i < 4; i++)
             {
-                rotors[i] = Prim(PrimitiveType.Cube, "Rotor", body,
-                    new Vector3(i < 2 ? -0.4f : 0.4f, 0.12f, i % 2 == 0 ? -0.4f : 0.4f),
+                rotors[i] = Prim(PrimitiveType.Cube, "Rotor", body, Corner(i, 0.4f, 0.12f),
                     new Vector3(0.5f, 0.02f, 0.06f), _metal).transform;
             }
             var light = Prim(PrimitiveType.Sphere, "StatusLight", body, new Vector3(0f, 0f, 0.32f),
