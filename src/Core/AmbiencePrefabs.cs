@@ -10,6 +10,8 @@ namespace GALMETO.Core
     internal static class AmbiencePrefabs
     {
         /// <summary>The rig's bones that carry a limb body; the bones below each move with it.</summary>
+        private static readonly Vector3[] Riflemen = { new Vector3(-2.9f, 0f, -10f), new Vector3(-4.5f, 0f, -9.4f) };
+
         private static readonly string[] Limbs = { "Hips", "Spine_03", "UpperLeg_L", "UpperLeg_R", "Shoulder_L", "Shoulder_R" };
 
         public static NpcSoldier Soldier(Transform templates)
@@ -56,7 +58,7 @@ namespace GALMETO.Core
             var wreck = Node("TankWreck", templates, Vector3.zero).transform;
             // The turret knocked askew, and the hull still burning.
             Hull(wreck, Mat(new Color(0.08f, 0.08f, 0.07f))).localRotation = Quaternion.Euler(8f, 35f, 4f);
-            Burning(wreck, new Vector3(0f, 2.2f, 0f), 12f);
+            Glow(Node("Fire", wreck, new Vector3(0f, 2.2f, 0f)), 12f);
             Wire(tank, "wreckPrefab", Ambient(wreck).gameObject);
             return Ambient(tank);
         }
@@ -81,11 +83,11 @@ namespace GALMETO.Core
         /// <summary>BackgroundFire under parent, with its flare template.</summary>
         public static BackgroundFire Fire(Transform parent, Transform templates)
         {
-            var flare = Node("Flare", templates, Vector3.zero).transform;
-            Prim(PrimitiveType.Sphere, "Glare", flare, Vector3.zero, Vector3.one * 0.4f, Mat(new Color(1f, 0.85f, 0.6f)));
-            Burning(flare, Vector3.zero, 70f);
+            var flare = Node("Flare", templates, Vector3.zero);
+            Prim(PrimitiveType.Sphere, "Glare", flare.transform, Vector3.zero, Vector3.one * 0.4f, Mat(new Color(1f, 0.85f, 0.6f)));
+            Glow(flare, 70f);
             var fire = Node("BackgroundFire", parent, Vector3.zero).AddComponent<BackgroundFire>();
-            Wire(fire, "flarePrefab", Ambient(flare).gameObject);
+            Wire(fire, "flarePrefab", Ambient(flare.transform).gameObject);
             return Ambient(fire);
         }
 
@@ -103,10 +105,11 @@ namespace GALMETO.Core
             Wire(director, "craterPrefab", Crater(templates));
             Fire(root, templates);
 
-            // Two riflemen behind the start wreck (about (-2, 0, -6)), aiming over it up the road.
-            for (int side = -1; side <= 1; side += 2)
+            // Riflemen in the cover of the start wreck's tail (the wreck stands about (-2, 0, -6),
+            // yawed 25°), aiming up the road.
+            foreach (var spot in Riflemen)
             {
-                var man = Node("Rifleman", root, new Vector3(-2f + side * 1.6f, 0f, -8.5f)).transform;
+                var man = Node("Rifleman", root, spot).transform;
                 var rig = Figure(man);
                 rig.gameObject.AddComponent<ProceduralStance>();
                 // Added after the stance, so the aim's arms and chest are the pose that shows.
@@ -157,15 +160,15 @@ namespace GALMETO.Core
             return turret;
         }
 
-        /// <summary>A fire's glow: a flickering point light.</summary>
-        private static void Burning(Transform parent, Vector3 localPosition, float range)
+        /// <summary>A fire's glow on go: a flickering point light.</summary>
+        private static void Glow(GameObject go, float range)
         {
-            var glow = Node("Glow", parent, localPosition).AddComponent<Light>();
+            var glow = go.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = new Color(1f, 0.55f, 0.25f);
             glow.range = range;
             glow.shadows = LightShadows.None;
-            glow.gameObject.AddComponent<LightFlicker>();
+            go.AddComponent<LightFlicker>();
         }
 
         /// <summary>Puts a prefab and everything under it on the Ambient layer, as its prefab file would.</summary>
