@@ -139,7 +139,7 @@ namespace GALMETO.Core
 
         private static GameObject Crater(Transform templates)
         {
-            var crater = Node("Crater", templates, Vector3.zero);
+            var crater = Node("ShellCrater", templates, Vector3.zero);
             Prim(PrimitiveType.Cylinder, "Scorch", crater.transform, new Vector3(0f, 0.02f, 0f), new Vector3(3.4f, 0.02f, 3.4f),
                 Mat(new Color(0.1f, 0.09f, 0.08f)));
             return Ambient(crater.transform).gameObject;
