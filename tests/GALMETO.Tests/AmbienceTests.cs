@@ -43,7 +43,9 @@ namespace GALMETO.Tests
         }
 
         /// <summary>Every sound started while the commands play, with where he stood then.</summary>
-        private static List<Heard> Listen(params string[] commands)
+        private static List<Heard> Listen(params string[] commands) => Listen(() => Play.Do(commands));
+
+        private static List<Heard> Listen(System.Action play)
         {
             var heard = new List<Heard>();
             void Started(AudioSource s) => heard.Add(new Heard
@@ -51,7 +53,7 @@ namespace GALMETO.Tests
                 Clip = s.clip.name.Substring(4), At = s.transform.position, Player = PlayerAt, Time = Time.time,
             });
             AudioSource.Started += Started;
-            Play.Do(commands);
+            play();
             AudioSource.Started -= Started;
             return heard;
         }
@@ -140,6 +142,84 @@ namespace GALMETO.Tests
             // The mine gave way to gunfire.
             Assert.True(soldier.IsDead);
             Assert.Contains(heard, h => h.Clip == "MgBurst" && h.Time < 0.5f + heard[0].Time);
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Job23_BackgroundFire_TracersCrossFarOff_HorizonFlashesBoom_FlaresDriftDownToTheirCap()
+        {
+            Start();
+            var fire = Play.Find<BackgroundFire>();
+            Wire(fire, "flareInterval", new Vector2(0.4f, 0.4f));
+            var flashes = fire.GetComponentsInChildren<Light>();
+            bool flashed = false, tracer = false;
+            var heard = Listen(() =>
+            {
+                for (int frame = 0; frame < 270; frame++)
+                {
+                    Play.Do("wait 0.016");
+                    flashed |= flashes.Any(l => l.enabled);
+                    // A round in flight well off the road.
+                    tracer |= Object.FindObjectsByType<LineRenderer>().Any(l => l.name == "Tracer" && Mathf.Abs(l.GetPosition(1).x) > 20f);
+                }
+            });
+            Assert.True(flashed && tracer);
+            Assert.Contains(heard, h => h.Clip == "MgBurst" && Mathf.Abs(h.At.x) >= 55f);
+            Assert.Contains(heard, h => h.Clip == "DistantBoom" && h.At.y == 8f);
+
+            var flares = Named("Flare(Clone)");
+            Assert.Equal(Field<int>(fire, "maxFlares"), flares.Count);
+            float high = flares[0].position.y;
+            Play.Do("wait 0.5");
+            Assert.True(flares[0].position.y < high);
+            Play.NoErrors();
+        }
+
+        /// <summary>The angle between where a bone's axis points and where it points at rest, in the figure's space.</summary>
+        private static float Bent(Transform root, string bone, Vector3 axis) =>
+            Vector3.Angle(RootSpaceBone.FindDeep(root, bone).rotation * axis, root.rotation * axis);
+
+        [Fact]
+        public void Job24_ProceduralFigures_PoseTheRigEachFrame_AndTheRagdollFliesLandsAndFreezes()
+        {
+            var director = Start();
+            var walker = Object.Instantiate(Field<NpcSoldier[]>(director, "soldierPrefabs")[0], PlayerAt + Vector3.right * 4f,
+                Quaternion.identity);
+            walker.Init(5f, 100f, NpcSoldier.Fate.Gunfire);
+            var legs = walker.transform.Find("Model");
+            var rifleman = Play.Find<ProceduralAim>().transform;
+            var swing = new List<float>();
+            var breath = new List<float>();
+            var sway = new List<float>();
+            for (int frame = 0; frame < 60; frame++)
+            {
+                Play.Do("wait 0.016");
+                swing.Add(Bent(legs, "UpperLeg_L", Vector3.forward));
+                breath.Add(Bent(rifleman, "Spine_03", Vector3.forward));
+                sway.Add(Bent(rifleman, "Spine_01", Vector3.right));
+            }
+            // The run cycle swings the legs; the rifleman's stance sways his spine while the aim
+            // layer breathes in his chest and holds his right arm forward.
+            Assert.True(swing.Max() - swing.Min() > 30f);
+            Assert.True(breath.Max() - breath.Min() > 0.1f && sway.Max() - sway.Min() > 0.1f);
+            Assert.True(Vector3.Dot(RootSpaceBone.FindDeep(rifleman, "Shoulder_R").right, rifleman.forward) > 0.3f);
+
+            // Killed, his limbs fly up, land, and are frozen where they lie after freezeAfter.
+            var limbs = walker.GetComponentsInChildren<Rigidbody>();
+            walker.Kill(Vector3.up * 8f, walker.transform.position);
+            Play.Do("wait 0.3");
+            Assert.All(limbs, l => Assert.True(l.worldCenterOfMass.y > 1.5f && !l.isKinematic));
+            Play.Do("wait 3");
+            Assert.All(limbs, l => Assert.True(l.worldCenterOfMass.y < 1f && l.linearVelocity.sqrMagnitude < 9f && !l.isKinematic));
+            Play.Do("wait 3");
+            Assert.All(limbs, l => Assert.True(l.isKinematic));
+            Play.NoErrors();
+
+            // The truck's passengers in the briefing sit with their thighs forward.
+            Play.Start(null);
+            var passenger = Play.Find<ProceduralSeated>().transform;
+            Play.Do("wait 0.1");
+            Assert.InRange(Bent(passenger, "UpperLeg_L", Vector3.down), 75f, 95f);
             Play.NoErrors();
         }
     }
