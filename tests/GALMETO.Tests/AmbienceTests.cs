@@ -222,5 +222,89 @@ namespace GALMETO.Tests
             Assert.InRange(Bent(passenger, "UpperLeg_L", Vector3.down), 75f, 95f);
             Play.NoErrors();
         }
+
+        [Fact]
+        public void Job25_Sound_CachedClipsFromThePool_DelayedByDistance_LoopsRumblePitchAndTinnitus()
+        {
+            var director = Start();
+            var sfx = SfxPlayer.Instance;
+            var ear = Play.Find<AudioListener>().transform.position;
+            Assert.Same(ProceduralSfx.Clip(SfxId.Cannon), ProceduralSfx.Clip(SfxId.Cannon));
+
+            // Near sounds start at once from the pool; one 343 m off starts a second later, and a
+            // blast beyond distantThreshold is the distant boom.
+            float now = Time.time;
+            var heard = Listen(() =>
+            {
+                sfx.Play(SfxId.Cannon, ear + Vector3.right * 5f);
+                sfx.Play(SfxId.MgBurst, ear + Vector3.right * 343f, delayByDistance: true);
+                sfx.PlayExplosion(ear + Vector3.left * 20f, 1f);
+                sfx.PlayExplosion(ear + Vector3.left * 100f, 1f);
+                Play.Do("wait 1.2");
+            });
+            Heard At(Vector3 offset) => heard.Single(h => h.At == ear + offset);
+            Assert.Equal(now, At(Vector3.right * 5f).Time);
+            Assert.InRange(At(Vector3.right * 343f).Time - now, 0.98f, 1.03f);
+            Assert.Equal("Explosion", At(Vector3.left * 20f).Clip);
+            Assert.Equal("DistantBoom", At(Vector3.left * 100f).Clip);
+            var pooled = sfx.GetComponentsInChildren<AudioSource>().Where(a => a.name == "Sfx").ToList();
+            Assert.Contains(pooled, a => a.clip == ProceduralSfx.Clip(SfxId.Cannon) && a.spatialBlend == 1f);
+
+            // Tanks and drones carry their loops; the rumble follows intensity, every pitch the time scale.
+            Play.Do("wait 5");
+            var tank = Play.Find<AmbientTank>().GetComponent<AudioSource>();
+            var drone = Play.Find<CrashingDrone>().GetComponent<AudioSource>();
+            Assert.True(tank.loop && tank.isPlaying && tank.clip.name == "Sfx_TankEngine");
+            Assert.True(drone.loop && drone.isPlaying && drone.clip.name == "Sfx_DroneBuzz");
+            var rumble = sfx.GetComponent<AudioSource>();
+            Assert.Equal(0.35f * 0.8f * Mathf.Lerp(0.5f, 1.2f, director.Intensity), rumble.volume, 4);
+            float engine = tank.pitch;
+            sfx.SetTimeScale(0.5f);
+            Assert.Equal(0.5f, rumble.pitch, 4);
+            Assert.Equal(engine * 0.5f, tank.pitch, 4);
+            sfx.SetTimeScale(1f);
+            Assert.Equal(engine, tank.pitch, 4);
+
+            // Tinnitus muffles the world and rings, then fades back and gives the volume back.
+            Tinnitus.Play(1f);
+            Play.Do("wait 0.1");
+            Assert.InRange(AudioListener.volume, 0.12f, 0.2f);
+            var ring = Play.Find<Tinnitus>().GetComponent<AudioSource>();
+            Assert.True(ring.isPlaying && ring.ignoreListenerVolume && ring.clip.name == "Sfx_Tinnitus");
+            Play.Do("wait 1");
+            Assert.Equal(1f, AudioListener.volume);
+            Assert.Null(Play.Find<Tinnitus>());
+            Play.NoErrors();
+        }
+
+        [Fact]
+        public void Strike_WhistlesAtMostItsLeadEarly_LandsOnTheDelay_AndKillsOnlyWithinItsRadius()
+        {
+            var director = Start();
+            var soldier = Field<NpcSoldier[]>(director, "soldierPrefabs")[0];
+            var near = Object.Instantiate(soldier, PlayerAt + new Vector3(22f, 0f, 30f), Quaternion.identity);
+            var clear = Object.Instantiate(soldier, PlayerAt + new Vector3(26f, 0f, 30f), Quaternion.identity);
+            near.Init(0f, 100f, NpcSoldier.Fate.Gunfire);
+            clear.Init(0f, 100f, NpcSoldier.Fate.Gunfire);
+            float now = Time.time;
+            var heard = Listen(() =>
+            {
+                director.Strike(PlayerAt + new Vector3(20f, 0f, 30f), 2f);
+                director.Strike(PlayerAt + new Vector3(-20f, 0f, 30f), 0.5f);
+                director.Strike(PlayerAt + new Vector3(0f, 0f, 30f), 0.5f, whistle: false);
+                Play.Do("wait 2.1");
+            });
+            float When(string clip, float x) => heard.Single(h => h.Clip == clip && h.At.x == PlayerAt.x + x && h.At.z == PlayerAt.z + 30f).Time - now;
+            // Each wait ends on the first frame past it, so a landing may come a frame or two late.
+            Assert.InRange(When("Whistle", 20f), 1.24f, 1.29f);
+            Assert.InRange(When("Explosion", 20f), 1.99f, 2.04f);
+            Assert.Equal(0f, When("Whistle", -20f));
+            Assert.InRange(When("Explosion", -20f), 0.49f, 0.54f);
+            Assert.DoesNotContain(heard, h => h.Clip == "Whistle" && h.At.x == PlayerAt.x);
+            Assert.InRange(When("Explosion", 0f), 0.49f, 0.54f);
+            // A shell's power 1 reaches 4.5 m: the soldier 2 m off is thrown, the one 6 m off lives.
+            Assert.True(near.IsDead && !clear.IsDead);
+            Play.NoErrors();
+        }
     }
 }
