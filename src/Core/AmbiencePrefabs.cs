@@ -9,9 +9,10 @@ namespace GALMETO.Core
     /// <summary>The ambient war's figures, vehicles and fire, shared by the run and the truck ride.</summary>
     internal static class AmbiencePrefabs
     {
-        /// <summary>The rig's bones that carry a limb body; the bones below each move with it.</summary>
+        /// <summary>Riflemen in the cover of the start wreck's tail (it stands about (-2, 0, -6), yawed 25°).</summary>
         private static readonly Vector3[] Riflemen = { new Vector3(-2.9f, 0f, -10f), new Vector3(-4.5f, 0f, -9.4f) };
 
+        /// <summary>The rig's bones that carry a limb body; the bones below each move with it.</summary>
         private static readonly string[] Limbs = { "Hips", "Spine_03", "UpperLeg_L", "UpperLeg_R", "Shoulder_L", "Shoulder_R" };
 
         public static NpcSoldier Soldier(Transform templates)
@@ -105,8 +106,7 @@ namespace GALMETO.Core
             Wire(director, "craterPrefab", Crater(templates));
             Fire(root, templates);
 
-            // Riflemen in the cover of the start wreck's tail (the wreck stands about (-2, 0, -6),
-            // yawed 25°), aiming up the road.
+            // Standing figures, aiming up the road over the wreck.
             foreach (var spot in Riflemen)
             {
                 var man = Node("Rifleman", root, spot).transform;
