@@ -1,5 +1,6 @@
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 using GALMETO.Ambience;
@@ -130,6 +131,9 @@ namespace GALMETO.Game
                     var spot = bodySpots[i];
                     var body = Instantiate(bodyPrefabs[i % bodyPrefabs.Length],
                         spot.position, spot.rotation);
+                    // After the ride this Start runs while the ride's scene is still the active
+                    // one, which would take the body with it when it unloads.
+                    SceneManager.MoveGameObjectToScene(body.gameObject, gameObject.scene);
                     // The push is random in the horizontal plane, up to 1.5 m/s, plus one
                     // downward, applied at one metre above the spot.
                     body.Kill((Random.onUnitSphere.Flat() * 1.5f + Vector3.down), spot.position + Vector3.up);
