@@ -161,6 +161,27 @@ namespace GALMETO.Tests
         }
 
         [Fact]
+        public void Enter_SkipsOnlyInTheBriefingAndTheRide_AndTheFinaleWaitsForTheRunScene()
+        {
+            // An Enter while the rank is dismissed does not carry over into the ride.
+            Play.Start(null);
+            var ride = Play.Find<TruckRide>();
+            Play.Do("tap enter", "wait 1", "tap enter");
+            Until(() => ride.IsRunning, 3.5f);
+            Play.Do("wait 0.5");
+            Assert.Equal("", ride.Line);
+
+            // Skipped on its first frames, the ride holds the finale until the run scene is ready.
+            ride = StartRide();
+            Play.Do("tap enter");
+            Assert.False(ride.Loaded);
+            Assert.Equal("", ride.Line);
+            Until(() => ride.Line == "INCOMING! GET DOWN!", 1f);
+            Assert.True(ride.Loaded);
+            Play.NoErrors();
+        }
+
+        [Fact]
         public void Arrival_ComesRoundAmongTheDead_GetsUpBeforeInput_AndOnlyAfterTheRide()
         {
             Arrive();
