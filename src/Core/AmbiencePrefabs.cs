@@ -10,7 +10,7 @@ namespace GALMETO.Core
     internal static class AmbiencePrefabs
     {
         /// <summary>Riflemen in the cover of the start wreck's tail (it stands about (-2, 0, -6), yawed 25°).</summary>
-        private static readonly Vector3[] Riflemen = { new Vector3(-2.9f, 0f, -10f), new Vector3(-4.5f, 0f, -9.4f) };
+        private static readonly Vector3[] Riflemen = { new Vector3(-2.6f, 0f, -10.3f), new Vector3(-3.9f, 0f, -10f) };
 
         /// <summary>The rig's bones that carry a limb body; the bones below each move with it.</summary>
         private static readonly string[] Limbs = { "Hips", "Spine_03", "UpperLeg_L", "UpperLeg_R", "Shoulder_L", "Shoulder_R" };
