@@ -159,7 +159,7 @@ namespace GALMETO.Core
                 Map(MapId.City, new Color(0.45f, 0.42f, 0.4f), 0.012f, new Color(1f, 0.72f, 0.5f), 1.1f,
                     Prop(t, "Krasnoruinsk Tower", PrimitiveType.Cube, new Vector3(16f, 80f, 16f), new Color(0.3f, 0.3f, 0.32f)),
                     Theme(new Color(0.36f, 0.34f, 0.32f), new Color(0.3f, 0.28f, 0.26f), 0f, new Color(0.18f, 0.18f, 0.19f), false, crater, smoke,
-                        Prop(t, "Concrete Barrier", PrimitiveType.Cube, new Vector3(2.4f, 1.1f, 0.6f), new Color(0.6f, 0.58f, 0.55f), true),
+                        Prop(t, "Concrete Barrier", PrimitiveType.Cube, new Vector3(2.4f, 1.7f, 0.6f), new Color(0.6f, 0.58f, 0.55f), true),
                         Prop(t, "Bricks", PrimitiveType.Cube, new Vector3(0.8f, 0.3f, 0.6f), new Color(0.55f, 0.3f, 0.22f)),
                         Prop(t, "Rubble", PrimitiveType.Cube, new Vector3(1.6f, 0.5f, 1.2f), new Color(0.45f, 0.43f, 0.4f)),
                         Prop(t, "Lamp Post", PrimitiveType.Cylinder, new Vector3(0.2f, 3f, 0.2f), new Color(0.15f, 0.15f, 0.15f)),
@@ -168,7 +168,7 @@ namespace GALMETO.Core
                 Map(MapId.Pond, new Color(0.52f, 0.56f, 0.58f), 0.016f, new Color(0.9f, 0.88f, 0.8f), 0.9f,
                     Prop(t, "Pond Pavilion", PrimitiveType.Cylinder, new Vector3(24f, 10f, 24f), new Color(0.75f, 0.72f, 0.62f)),
                     Theme(new Color(0.38f, 0.34f, 0.24f), new Color(0.2f, 0.3f, 0.33f), -0.5f, new Color(0.46f, 0.4f, 0.3f), false, crater, smoke,
-                        Prop(t, "Rowing Boat", PrimitiveType.Cube, new Vector3(1.4f, 0.9f, 3.6f), new Color(0.4f, 0.26f, 0.14f), true),
+                        Prop(t, "Rowing Boat", PrimitiveType.Cube, new Vector3(1.4f, 1.6f, 3.6f), new Color(0.4f, 0.26f, 0.14f), true),
                         Prop(t, "Stone", PrimitiveType.Sphere, new Vector3(0.6f, 0.4f, 0.6f), new Color(0.4f, 0.4f, 0.38f)),
                         Prop(t, "Reeds", PrimitiveType.Cylinder, new Vector3(0.8f, 0.8f, 0.8f), new Color(0.4f, 0.45f, 0.2f)),
                         Prop(t, "Jetty Post", PrimitiveType.Cylinder, new Vector3(0.3f, 1f, 0.3f), new Color(0.3f, 0.22f, 0.14f)),
@@ -213,7 +213,7 @@ namespace GALMETO.Core
 
         /// <summary>
         /// A map's dressing. Only cover blocks; the rest is passable, so the desertion zone stays
-        /// open. The counts are kept low so a run streams cheaply.
+        /// open. Cover stands above the player's chest, the point the guns aim at, so it stops them. The counts are kept low so a run streams cheaply.
         /// </summary>
         private static ChunkTheme Theme(Color corridor, Color outer, float outerHeight, Color path, bool edgeAligned,
             GameObject crater, GameObject smoke, GameObject cover, GameObject clutter, GameObject edge,
