@@ -68,8 +68,7 @@ namespace GALMETO.Core
 
             AmbiencePrefabs.BuildMain(root, templates, spawner);
 
-            // The other passengers lie around the wreck; there are none until the soldier template exists.
-            var body = AmbiencePrefabs.Soldier(templates);
+            // The other passengers lie around the wreck.
             var spots = new Transform[4];
             for (int i = 0; i < spots.Length; i++)
             {
@@ -80,7 +79,7 @@ namespace GALMETO.Core
             var intro = Node("ArrivalIntro", root, Vector3.zero).AddComponent<ArrivalIntro>();
             Wire(intro, "player", player);
             Wire(intro, "shoulderCamera", shoulder);
-            Wire(intro, "bodyPrefabs", body != null ? new[] { body } : new NpcSoldier[0]);
+            Wire(intro, "bodyPrefabs", new[] { AmbiencePrefabs.Soldier(templates) });
             Wire(intro, "bodySpots", spots);
 
             root.gameObject.SetActive(true);
