@@ -13,7 +13,7 @@ namespace UnityPlayer
 {
     public static class Program
     {
-        private static readonly string[] BuildScenes = { "Briefing", "Main" };
+        public static readonly string[] BuildScenes = { "Briefing", "Main" };
 
         public static int Main(string[] args)
         {

@@ -30,12 +30,7 @@ namespace GALMETO.Tests
         /// </summary>
         private static BattlefieldDirector Start()
         {
-            SceneHandoff.ArrivedByTruck = false;
-            Play.Start("Main");
-            foreach (var collider in Object.FindObjectsByType<Collider>().Where(c => c.name == "Mesh"))
-            {
-                Object.DestroyImmediate(collider);
-            }
+            Play.Run(seed: 3);
             var director = BattlefieldDirector.Instance;
             Wire(director, "_rng", new System.Random(3));
             UnityEngine.Random.InitState(3);

@@ -17,20 +17,7 @@ namespace GALMETO.Tests
         private static PlayerController Player => PlayerController.Current;
         private static GameManager Game => GameManager.Instance;
 
-        /// <summary>
-        /// Opens Main on <paramref name="map"/>. The cover of the run's random seed is cleared, so a
-        /// straight run or strafe is never stopped short by it.
-        /// </summary>
-        private static void Start(MapId map = MapId.City, bool keepRecord = false)
-        {
-            SceneHandoff.CurrentMap = map;
-            SceneHandoff.ArrivedByTruck = false;
-            Play.Start("Main", keepRecord);
-            foreach (var collider in Object.FindObjectsByType<Collider>().Where(c => c.name == "Mesh"))
-            {
-                Object.DestroyImmediate(collider);
-            }
-        }
+        private static void Start(MapId map = MapId.City, bool keepRecord = false) => Play.Run(map, keepRecord);
 
         private static Image Hud(string name, string parent = null) => Object.FindObjectsByType<Image>()
             .First(i => i.name == name && (parent == null || i.transform.parent.name == parent));

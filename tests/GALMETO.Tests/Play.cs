@@ -1,5 +1,8 @@
 using System.IO;
 using System.Linq;
+using GALMETO.Core;
+using GALMETO.Game;
+using GALMETO.Level;
 using UnityEngine;
 using UnityPlayer;
 using Xunit;
@@ -20,6 +23,27 @@ namespace GALMETO.Tests
             PlayerPrefs.FilePath = Prefs;
             if (!keepRecord) File.Delete(Prefs);
             Program.Boot(scene);
+        }
+
+        /// <summary>
+        /// Opens Main on <paramref name="map"/> as the host does, but with the level's seed and the
+        /// random draws fixed, so a run replays the same; the cover is cleared, so a straight run or
+        /// strafe is never stopped short by it.
+        /// </summary>
+        public static void Run(MapId map = MapId.City, bool keepRecord = false, int seed = 7)
+        {
+            SceneHandoff.CurrentMap = map;
+            SceneHandoff.ArrivedByTruck = false;
+            PlayerPrefs.FilePath = Prefs;
+            if (!keepRecord) File.Delete(Prefs);
+            UnityEngine.Random.InitState(seed);
+            Engine.Boot(typeof(Layers).Assembly, Program.BuildScenes, "Main");
+            SceneBootstrap.Wire(Find<ChunkSpawner>(), "seed", seed);
+            Engine.Frame();
+            foreach (var collider in Object.FindObjectsByType<Collider>().Where(c => c.name == "Mesh"))
+            {
+                Object.DestroyImmediate(collider);
+            }
         }
 
         public static void Do(params string[] commands)

@@ -18,19 +18,6 @@ namespace GALMETO.Tests
         private static PlayerController Player => PlayerController.Current;
         private static GameManager Game => GameManager.Instance;
 
-        /// <summary>Opens Main with the random layout's cover cleared and a fixed random sequence.</summary>
-        private static void Start()
-        {
-            SceneHandoff.CurrentMap = MapId.City;
-            SceneHandoff.ArrivedByTruck = false;
-            Play.Start("Main");
-            foreach (var collider in UnityEngine.Object.FindObjectsByType<Collider>().Where(c => c.name == "Mesh"))
-            {
-                UnityEngine.Object.DestroyImmediate(collider);
-            }
-            UnityEngine.Random.InitState(7);
-        }
-
         /// <summary>The threat's template from the level's difficulty profile, placed relative to the player.</summary>
         private static GameObject Place(string name, Vector3 offset, float yaw = 0f)
         {
@@ -59,7 +46,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job09_Mine_ArmsUnderfoot_BlastsAfterTheDelay_HurtsLessFurtherOff_AndKnocksBack()
         {
-            Start();
+            Play.Run();
             var mine = Place("Mine", new Vector3(0f, 0f, 2f));
             var indicator = mine.GetComponentInChildren<Renderer>();
 
@@ -86,7 +73,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job10_PitTrap_CoverBucklesThenDrops_AndHeFalls()
         {
-            Start();
+            Play.Run();
             var pit = Place("PitTrap", new Vector3(0f, 0f, 6f));
             // The level leaves the ground open under a cell threat; this row's slab goes to match.
             Physics.Raycast(pit.transform.position + Vector3.up, Vector3.down, out var ground, 3f, 1, QueryTriggerInteraction.Ignore);
@@ -115,7 +102,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job11_BarbedWire_SlowsAndDrainsInside_LeavingEndsBoth()
         {
-            Start();
+            Play.Run();
             Place("BarbedWire", new Vector3(0f, 0f, 4f));
             Play.Do("hold w", "wait 0.4");
             Assert.Equal(6f, PlanarSpeed, 1);
@@ -144,7 +131,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job12_GunNest_EngagesOnlyAheadInRangeAndInSight_WindsUpFiresBurstsCoolsDown()
         {
-            Start();
+            Play.Run();
             var nest = Place("GatlingNest", new Vector3(0f, 0f, 20f), 180f).GetComponentInChildren<LineRenderer>();
             var behind = Place("GatlingNest", new Vector3(5f, 0f, -5f), 180f).GetComponentInChildren<LineRenderer>();
             var far = Place("GatlingNest", new Vector3(0f, 0f, 60f), 180f).GetComponentInChildren<LineRenderer>();
@@ -194,7 +181,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job13_Sniper_GlintAndLaserGrowWhileAiming_LocksAndFires_ADiveInTheLockDodges()
         {
-            Start();
+            Play.Run();
             var nest = Place("SniperNest", new Vector3(0f, 0f, 30f), 180f);
             var laser = nest.GetComponentInChildren<LineRenderer>();
             var glint = nest.GetComponentsInChildren<Transform>(true).Single(t => t.name == "Glint").gameObject;
@@ -229,7 +216,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job14_KamikazeDrone_LoitersApproachesLocksOnDivesAndExplodes()
         {
-            Start();
+            Play.Run();
             var drone = Place("KamikazeDrone", new Vector3(0f, 0f, 60f));
             var body = drone.transform.Find("Body");
             var beam = drone.GetComponentInChildren<LineRenderer>();
@@ -266,7 +253,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job15_GrenadeThrower_LeadsHim_RingOnLanding_BlastWhenTheFuseRunsOut()
         {
-            Start();
+            Play.Run();
             Place("GrenadeThrower", new Vector3(0f, 0f, 15f), 180f);
 
             // Thrown while he strafes, it aims where he is going.
@@ -297,7 +284,7 @@ namespace GALMETO.Tests
         [Fact]
         public void Job17_KillCam_SlowsTimeAndSound_FramesTheKiller_OnlyItsSourceHurts_ThenGivesAllBack()
         {
-            Start();
+            Play.Run();
             // Caught in the wire out in the desertion warning band.
             Player.Motor.Warp(new Vector3(13f, 0f, 3f));
             Place("BarbedWire", Vector3.zero);
