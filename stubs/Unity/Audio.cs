@@ -59,16 +59,6 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) _data[(start + i) % _data.Length] = data[i];
             return true;
         }
-
-        /// <summary>Reads interleaved samples from sample frame <paramref name="offsetSamples"/>, wrapping past the end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= _samples) throw new ArgumentException("offsetSamples out of range", nameof(offsetSamples));
-            int start = offsetSamples * _channels;
-            for (int i = 0; i < data.Length; i++) data[i] = _data[(start + i) % _data.Length];
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour

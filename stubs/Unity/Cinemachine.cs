@@ -103,7 +103,6 @@ namespace Unity.Cinemachine
         [System.NonSerialized] private CinemachineCamera _active;
 
         /// <summary>The virtual camera this brain showed on its last update, or null.</summary>
-        public CinemachineCamera ActiveVirtualCamera => Object.IsAlive(_active) ? _active : null;
 
         internal override void OnAttached() => Brains.Add(this);
 

@@ -422,7 +422,6 @@ namespace UnityEngine
 
         public static void SetFloat(string key, float value) => Values[key] = value;
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
 
         public static void DeleteAll() => Values.Clear();
 

@@ -93,11 +93,6 @@ namespace UnityEngine.InputSystem
             foreach (var action in actions) action.enabledFlag = true;
         }
 
-        public void Disable()
-        {
-            foreach (var action in actions) action.enabledFlag = false;
-        }
-
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Builds an asset from the JSON of a .inputactions file.</summary>
@@ -226,9 +221,6 @@ namespace UnityEngine.InputSystem
 
         /// <summary>True in the frame the action crossed the press point, including a key that went down and up between frames.</summary>
         public bool WasPressedThisFrame() => enabledFlag && !Pressed(true) && (Pressed(false) || AnyEvent(true));
-
-        public bool WasReleasedThisFrame() =>
-            enabledFlag && !Pressed(false) && (Pressed(true) || (AnyEvent(true) && AnyEvent(false)));
 
         private bool Pressed(bool previous)
         {

@@ -55,7 +55,6 @@ namespace UnityEngine
         public Vector3 normal => m_Normal;
         public float distance => m_Distance;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     /// <summary>What OnCollisionEnter receives: the other collider and the speed of the impact.</summary>
@@ -604,12 +603,6 @@ namespace UnityEngine
                 IgnoreMask[layer1] &= ~(1u << layer2);
                 IgnoreMask[layer2] &= ~(1u << layer1);
             }
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
-        {
-            if ((uint)layer1 > 31 || (uint)layer2 > 31) return false;
-            return (IgnoreMask[layer1] & (1u << layer2)) != 0;
         }
 
         // ---------------------------------------------------------------- queries

@@ -138,7 +138,6 @@ namespace UnityEngine
             name = "";
         }
 
-        public int vertexCount => _vertices.Count;
         public Vector3[] vertices => _vertices.ToArray();
         public Vector3[] normals => _normals.ToArray();
         public int[] triangles => _triangles.ToArray();

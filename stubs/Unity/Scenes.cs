@@ -47,8 +47,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => data?.name;
         public int buildIndex => data?.buildIndex ?? -1;
-        public bool isLoaded => data != null && data.loaded;
-        public bool IsValid() => data != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -74,7 +72,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => Loaded.Count;
-        public static int sceneCountInBuildSettings => _build.Length;
 
         internal static void Reset(string[] build)
         {
@@ -94,7 +91,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(activeData);
 
-        public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
 
         public static Scene GetSceneByName(string name) => new Scene(Loaded.FirstOrDefault(s => s.name == name));
 

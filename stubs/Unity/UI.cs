@@ -19,7 +19,6 @@ namespace UnityEngine.Events
         }
 
         /// <summary>Removes every registration of <paramref name="call"/>.</summary>
-        public void RemoveListener(UnityAction call) => _calls.RemoveAll(c => c == call);
 
         public void Invoke()
         {
@@ -73,7 +72,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
         public FontStyle fontStyle { get; set; } = FontStyle.Normal;
-        public bool supportRichText { get; set; } = true;
     }
 
     public class Image : Graphic
