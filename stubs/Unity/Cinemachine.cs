@@ -1,4 +1,4 @@
-// Stand-in for the Cinemachine 3 package (Unity.Cinemachine): virtual cameras, the orbital follow,
+// Stand-in for the Unity engine: the Cinemachine 3 package (Unity.Cinemachine): virtual cameras, the orbital follow,
 // the brain and the impulse source. The brain really drives its Camera: each frame it picks the
 // live virtual camera (enabled, highest priority, most recently enabled on a tie) and copies its
 // pose to the Camera's transform, at once, since blends have no effect here. Impulses are only
