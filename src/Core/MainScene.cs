@@ -212,7 +212,8 @@ namespace GALMETO.Core
 
         /// <summary>
         /// A map's dressing. Only cover blocks; the rest is passable, so the desertion zone stays
-        /// open. Cover stands above the player's chest, the point the guns aim at, so it stops them. The counts are kept low so a run streams cheaply.
+        /// open. Cover stands above the player's chest, the point the guns aim at, so it stops
+        /// them. The counts are kept low so a run streams cheaply.
         /// </summary>
         private static ChunkTheme Theme(Color corridor, Color outer, float outerHeight, Color path, bool edgeAligned,
             GameObject crater, GameObject smoke, GameObject cover, GameObject clutter, GameObject edge,
