@@ -44,6 +44,8 @@ namespace GALMETO.Briefing
         private InputAction _skipLine, _skipAll;
         private Text _speaker, _subtitle;
         private Image _black, _white;
+        // Whether a briefing has rolled a map in this launch; before that there is no last map.
+        private static bool _rolled;
 
         /// <summary>Wires a briefing built at runtime. Call before the first frame.</summary>
         public void Configure(General speaker, RankSoldier[] soldiers, OrbitLook orbitLook, TruckRide truckRide)
@@ -57,9 +59,12 @@ namespace GALMETO.Briefing
         private void Awake()
         {
             // Rolled as the briefing wakes, well before the ride starts loading the run scene,
-            // which reads it. Never the last run's map, so each conscript sees a new target.
+            // which reads it. Never the last run's map, so each conscript sees a new target; the
+            // first roll of a launch passes an index outside the list, so every map is eligible.
             var rng = new System.Random(System.Environment.TickCount);
-            SceneHandoff.CurrentMap = (MapId)MapRoll.Pick(rng, MapTexts.Count, (int)SceneHandoff.CurrentMap);
+            int last = _rolled ? (int)SceneHandoff.CurrentMap : -1;
+            SceneHandoff.CurrentMap = (MapId)MapRoll.Pick(rng, MapTexts.Count, last);
+            _rolled = true;
             _speech = new SpeechTimeline(MapTexts.Get(SceneHandoff.CurrentMap).Justification);
 
             // Throws at startup if the actions are missing, rather than when a key is pressed.

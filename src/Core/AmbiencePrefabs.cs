@@ -12,19 +12,14 @@ namespace GALMETO.Core
         /// <summary>Riflemen in the cover of the start wreck's tail (it stands about (-2, 0, -6), yawed 25°).</summary>
         private static readonly Vector3[] Riflemen = { new Vector3(-2.6f, 0f, -10.3f), new Vector3(-3.9f, 0f, -10f) };
 
-        /// <summary>The rig's bones that carry a limb body; the bones below each move with it.</summary>
-        private static readonly string[] Limbs = { "Hips", "Spine_03", "UpperLeg_L", "UpperLeg_R", "Shoulder_L", "Shoulder_R" };
-
         public static NpcSoldier Soldier(Transform templates)
         {
             var root = Node("NpcSoldier", templates, Vector3.zero);
             var rig = Figure(root.transform);
             var soldier = root.AddComponent<NpcSoldier>();
             var ragdoll = root.AddComponent<SoldierRagdoll>();
-            foreach (var name in Limbs)
-            {
-                RootSpaceBone.FindDeep(rig, name).gameObject.AddComponent<Rigidbody>();
-            }
+            // One body at the hips, which the whole rig moves with, so a thrown body lands in one piece.
+            RootSpaceBone.FindDeep(rig, "Hips").gameObject.AddComponent<Rigidbody>();
             // A box on each limb primitive, so the thrown body lands on the ground instead of in it.
             foreach (var part in rig.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -86,7 +81,8 @@ namespace GALMETO.Core
         {
             var flare = Node("Flare", templates, Vector3.zero);
             Prim(PrimitiveType.Sphere, "Glare", flare.transform, Vector3.zero, Vector3.one * 0.4f, Mat(new Color(1f, 0.85f, 0.6f)));
-            Glow(flare, 70f);
+            // A plain light: BackgroundFire fades it in and out itself.
+            Glow(flare, 70f, false);
             var fire = Node("BackgroundFire", parent, Vector3.zero).AddComponent<BackgroundFire>();
             Wire(fire, "flarePrefab", Ambient(flare.transform).gameObject);
             return Ambient(fire);
@@ -137,7 +133,7 @@ namespace GALMETO.Core
             return Ambient(drone);
         }
 
-        private static GameObject Crater(Transform templates)
+        public static GameObject Crater(Transform templates)
         {
             var crater = Node("ShellCrater", templates, Vector3.zero);
             Prim(PrimitiveType.Cylinder, "Scorch", crater.transform, new Vector3(0f, 0.02f, 0f), new Vector3(3.4f, 0.02f, 3.4f),
@@ -160,15 +156,18 @@ namespace GALMETO.Core
             return turret;
         }
 
-        /// <summary>A fire's glow on go: a flickering point light.</summary>
-        private static void Glow(GameObject go, float range)
+        /// <summary>A fire's glow on go: a point light, flickering unless flicker is false.</summary>
+        private static void Glow(GameObject go, float range, bool flicker = true)
         {
             var glow = go.AddComponent<Light>();
             glow.type = LightType.Point;
             glow.color = new Color(1f, 0.55f, 0.25f);
             glow.range = range;
             glow.shadows = LightShadows.None;
-            go.AddComponent<LightFlicker>();
+            if (flicker)
+            {
+                go.AddComponent<LightFlicker>();
+            }
         }
 
         /// <summary>Puts a prefab and everything under it on the Ambient layer, as its prefab file would.</summary>

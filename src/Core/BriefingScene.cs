@@ -6,7 +6,6 @@ using UnityEngine.SceneManagement;
 using GALMETO.Ambience;
 using GALMETO.Audio;
 using GALMETO.Briefing;
-using GALMETO.Threats;
 using static GALMETO.Core.SceneBootstrap;
 
 namespace GALMETO.Core
@@ -132,15 +131,11 @@ namespace GALMETO.Core
                 followers[i] = Vehicle("Follower", convoy, -14f * (i + 1), paint);
             }
 
-            var fx = Node("Effects", root, Vector3.zero).AddComponent<Effects>();
-            foreach (var name in new[] { "explosion", "dirt", "smoke", "fire" })
-            {
-                Wire(fx, name + "Prefab", Node(name, templates, Vector3.zero).AddComponent<ParticleSystem>());
-            }
-            Wire(fx, "impulseSource", fx.gameObject.AddComponent<CinemachineImpulseSource>());
+            MainScene.BuildEffects(root, templates);
             Node("Sfx", root, Vector3.zero).AddComponent<SfxPlayer>();
-            // No profile: it only carries the ride's strikes.
-            Node("Battlefield", root, Vector3.zero).AddComponent<BattlefieldDirector>();
+            // No profile: it only carries the ride's strikes and the craters they leave.
+            Wire(Node("Battlefield", root, Vector3.zero).AddComponent<BattlefieldDirector>(), "craterPrefab",
+                AmbiencePrefabs.Crater(templates));
 
             var ride = Node("Truck Ride", root, Vector3.zero).AddComponent<TruckRide>();
             Wire(ride, "truck", truck);

@@ -124,8 +124,8 @@ namespace GALMETO.Core
             return camera;
         }
 
-        /// <summary>Effects with its particle templates, tracer and telegraph materials and a shake source.</summary>
-        private static void BuildEffects(Transform root, Transform templates)
+        /// <summary>Effects with its particle templates, tracer and telegraph materials and a shake source; the ride's too.</summary>
+        internal static void BuildEffects(Transform root, Transform templates)
         {
             var go = Node("Effects", root, Vector3.zero);
             var effects = go.AddComponent<Effects>();

@@ -18,6 +18,21 @@ namespace GALMETO.Core
             // Removed first so a second boot in the same process does not build a scene twice.
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
+            SceneManager.activeSceneChanged -= OnActiveSceneChanged;
+            SceneManager.activeSceneChanged += OnActiveSceneChanged;
+        }
+
+        /// <summary>
+        /// Main's lighting settings have fog on, as its scene file would; MapDirector sets each map's
+        /// colour and density. Lighting settings are the active scene's, and after the ride's
+        /// additive load Main becomes active only after it is built.
+        /// </summary>
+        private static void OnActiveSceneChanged(Scene previous, Scene active)
+        {
+            if (active.name == "Main")
+            {
+                RenderSettings.fog = true;
+            }
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

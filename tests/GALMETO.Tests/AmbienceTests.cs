@@ -199,13 +199,14 @@ namespace GALMETO.Tests
             Assert.True(breath.Max() - breath.Min() > 0.1f && sway.Max() - sway.Min() > 0.1f);
             Assert.True(Vector3.Dot(RootSpaceBone.FindDeep(rifleman, "Shoulder_R").right, rifleman.forward) > 0.3f);
 
-            // Killed, his limbs fly up, land, and are frozen where they lie after freezeAfter.
+            // Killed, his body flies up, lands in one piece, and is frozen where it lies after freezeAfter.
             var limbs = walker.GetComponentsInChildren<Rigidbody>();
             walker.Kill(Vector3.up * 8f, walker.transform.position);
             Play.Do("wait 0.3");
             Assert.All(limbs, l => Assert.True(l.worldCenterOfMass.y > 1.5f && !l.isKinematic));
             Play.Do("wait 3");
             Assert.All(limbs, l => Assert.True(l.worldCenterOfMass.y < 1f && l.linearVelocity.sqrMagnitude < 9f && !l.isKinematic));
+            Assert.All(walker.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(Vector3.Distance(r.transform.position, limbs[0].transform.position) < 1.5f));
             Play.Do("wait 3");
             Assert.All(limbs, l => Assert.True(l.isKinematic));
             Play.NoErrors();

@@ -61,6 +61,8 @@ namespace GALMETO.Tests
         [Fact]
         public void Briefing_RollsANewMap_GeneralSpeaksWalksAndGestures_RankRunsOff_ViewOrbits()
         {
+            // Once a briefing of this launch has rolled, the next never repeats the current map.
+            Play.Start(null);
             SceneHandoff.CurrentMap = MapId.Pond;
             Play.Start(null);
             Assert.NotEqual(MapId.Pond, SceneHandoff.CurrentMap);
@@ -126,7 +128,8 @@ namespace GALMETO.Tests
             float truckZ = convoy[0].transform.position.z;
             Assert.Equal(2, Object.FindObjectsByType<AmbientTank>().Length);
             Assert.NotEmpty(Object.FindObjectsByType<NpcSoldier>());
-            Assert.Contains(Object.FindObjectsByType<ParticleSystem>(), p => p.name.StartsWith("explosion") && p.transform.position.z < truckZ - 15f);
+            Assert.Contains(Object.FindObjectsByType<ParticleSystem>(), p => p.name.StartsWith("Explosion") && p.transform.position.z < truckZ - 15f);
+            Assert.Contains(Object.FindObjectsByType<Transform>(), t => t.name == "ShellCrater(Clone)");
             Play.Do("wait 3.5");
             Assert.Single(Object.FindObjectsByType<Flyover>());
             Assert.Equal(stopped[1], followers[1].transform.position.z);

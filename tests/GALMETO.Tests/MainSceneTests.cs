@@ -150,7 +150,7 @@ namespace GALMETO.Tests
                 Start(map);
                 var definition = MapDirector.Instance.Definition;
                 Assert.Equal(map, definition.Id);
-                Assert.Equal(definition.FogColor, RenderSettings.fogColor);
+                Assert.Equal((true, definition.FogColor), (RenderSettings.fog, RenderSettings.fogColor));
                 Assert.Equal(definition.SunColor, Play.Find<Light>().color);
                 Assert.Equal(new Vector3(0f, 0f, 320f), Play.Find<HorizonLandmark>().transform.position);
                 Assert.Contains("Objective: " + MapTexts.Get(map).TargetName, Play.Screen);
