@@ -50,6 +50,11 @@ namespace GALMETO.Ambience
         {
             profile = ambience;
             spawner = chunkSpawner;
+            // Awake has already run without them when the director was added while active.
+            if (spawner != null && profile != null)
+            {
+                spawner.SetClearLanes(profile.TankLanes, profile.TankLaneHalfWidth);
+            }
         }
 
         void Awake()
@@ -280,9 +285,10 @@ namespace GALMETO.Ambience
             AmbientTank prefab = tankPrefabs[_rng.Next(tankPrefabs.Length)];
             for (int i = 0; i < count; i++)
             {
-                // Columns are strung out along their own travel direction.
+                // Columns are strung out toward +z, so one that starts behind him stays inside
+                // Cull's window.
                 Vector3 at = new Vector3(side + Range(-1f, 1f), 0f,
-                    z - (travelsAway ? 1f : -1f) * i * Range(12f, 16f));
+                    z + i * Range(12f, 16f));
                 AmbientTank tank = Instantiate(prefab, at,
                     Quaternion.Euler(0f, travelsAway ? 0f : 180f, 0f));
                 bool flies = _rng.NextDouble() < profile.TankHitChance;
@@ -398,9 +404,9 @@ namespace GALMETO.Ambience
                     continue;
                 }
                 float dz = t.transform.position.z - player.z;
-                // Tanks spawn 35 to 50 below or 110 to 140 above the player's z, inside this -70
-                // to 220 window. A spawn range outside the window would be destroyed on the next
-                // frame.
+                // Columns start 35 to 50 below or 110 to 140 above the player's z and string out
+                // toward +z, inside this -70 to 220 window. A spawn range outside the window would
+                // be destroyed on the next frame.
                 if (dz < -70f || dz > 220f)
                 {
                     Destroy(t.gameObject);

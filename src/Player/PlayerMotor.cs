@@ -236,9 +236,11 @@ namespace GALMETO.Player
             _controller.enabled = false;
             transform.position = position;
             _controller.enabled = true;
-            // Clears carried motion so the player does not arrive still falling or knocked back.
+            // Clears carried motion so the player does not arrive still falling, knocked back or
+            // diving.
             _planarVelocity = _impulse = Vector3.zero;
             _verticalVelocity = 0f;
+            _diveEndTime = -10f;
         }
 
         /// <summary>Player-controlled state fed in each frame by <see cref="PlayerInputReader"/>.</summary>

@@ -112,6 +112,12 @@ namespace GALMETO.Tests
             Play.Do("wait 0.1");
             Assert.True(tanks[0] == null && tanks[1] == null && walker == null);
             Assert.NotEmpty(Named("TankWreck(Clone)"));
+
+            // A director added while awake and set up afterwards still keeps the tank lanes clear.
+            var spawner = Play.Find<GALMETO.Level.ChunkSpawner>();
+            spawner.SetClearLanes(null, 0f);
+            new GameObject("Late").AddComponent<BattlefieldDirector>().Configure(profile, spawner);
+            Assert.Equal(profile.TankLanes, Field<float[]>(spawner, "_clearLanes"));
             Play.NoErrors();
         }
 
