@@ -64,8 +64,8 @@ namespace GALMETO.Ambience
             Instance = this;
             // These layer pairs are ignored globally, for every collider, and the setting outlasts
             // this object.
-            Physics.IgnoreLayerCollision(10, 8, true);
-            Physics.IgnoreLayerCollision(10, 9, true);
+            Physics.IgnoreLayerCollision(Layers.Ambient, Layers.Player, true);
+            Physics.IgnoreLayerCollision(Layers.Ambient, Layers.Threat, true);
             if (spawner != null && profile != null)
             {
                 spawner.SetClearLanes(profile.TankLanes, profile.TankLaneHalfWidth);
@@ -175,9 +175,10 @@ namespace GALMETO.Ambience
 
         IEnumerator StrikeRoutine(Vector3 point, float delay, float power, bool whistle)
         {
-            // The whistle leads the impact by at most 0.75 s, and the total wait always equals
-            // delay. With delay 0.5 the whistle plays at once and the burst follows 0.5 s later.
-            float lead = whistle ? Mathf.Min(delay, 0.75f) : 0f;
+            // The whistle leads the impact by at most WhistleLead, and the total wait always
+            // equals delay. With delay 0.5 the whistle plays at once and the burst follows 0.5 s
+            // later.
+            float lead = whistle ? Mathf.Min(delay, ShellStrike.WhistleLead) : 0f;
             if (delay - lead > 0f)
             {
                 yield return new WaitForSeconds(delay - lead);

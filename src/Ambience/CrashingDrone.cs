@@ -54,8 +54,8 @@ namespace GALMETO.Ambience
 
             var move = _velocity * dt;
             // The ray reaches 0.2 past this frame's step so a fast fall cannot pass through a thin
-            // collider between frames. Layer mask 1 tests only the Default layer.
-            if (Physics.Raycast(transform.position, move.normalized, out var hit, move.magnitude + 0.2f, 1, QueryTriggerInteraction.Ignore)
+            // collider between frames. Only the Default layer is tested.
+            if (Physics.Raycast(transform.position, move.normalized, out var hit, move.magnitude + 0.2f, 1 << Layers.Default, QueryTriggerInteraction.Ignore)
                 || transform.position.y + move.y <= 0.1f)
             {
                 // On the ground-height branch the raycast missed, so the crash point is dropped

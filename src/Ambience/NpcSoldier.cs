@@ -15,10 +15,11 @@ namespace GALMETO.Ambience
 
         private static readonly List<NpcSoldier> AliveList = new List<NpcSoldier>();
         /// <summary>
-        /// Ground is layers 0 and 9 only; any other collider under the feet counts as no ground.
+        /// Ground is the Default and Threat layers only; any other collider under the feet counts as
+        /// no ground.
         /// </summary>
-        private const int GroundMask = (1 << 0) | (1 << 9);
-        public static System.Collections.Generic.IReadOnlyList<NpcSoldier> Alive => AliveList;
+        private const int GroundMask = (1 << Layers.Default) | (1 << Layers.Threat);
+        public static IReadOnlyList<NpcSoldier> Alive => AliveList;
         public bool IsDead { get; private set; }
 
         [SerializeField] private Animator animator;

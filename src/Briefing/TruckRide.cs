@@ -285,8 +285,8 @@ namespace GALMETO.Briefing
             if (vehicle == null) yield break;
             if (whistle)
             {
-                ShellStrike.Whistle(vehicle.transform.position + Vector3.forward * (_speed * 0.75f));
-                yield return new WaitForSeconds(0.75f);
+                ShellStrike.Whistle(vehicle.transform.position + Vector3.forward * (_speed * ShellStrike.WhistleLead));
+                yield return new WaitForSeconds(ShellStrike.WhistleLead);
             }
             // The vehicle can be destroyed during the whistle wait; Unity's null check catches
             // that before it is used.
@@ -310,7 +310,7 @@ namespace GALMETO.Briefing
             // The first near miss lands 11 m behind the truck, up to 3 m to either side.
             var at = truck.transform.position - Vector3.forward * 11f + Vector3.right * Random.Range(-3f, 3f);
             ShellStrike.Whistle(at);
-            yield return new WaitForSeconds(0.75f);
+            yield return new WaitForSeconds(ShellStrike.WhistleLead);
             ShellStrike.Impact(at, 1.6f, 1.4f);
             if (look != null) look.Kick(new Vector3(-6f, 0f, 5f));
 
@@ -320,7 +320,7 @@ namespace GALMETO.Briefing
 
             yield return new WaitForSeconds(0.6f);
             ShellStrike.Whistle(truck.transform.position);
-            yield return new WaitForSeconds(0.75f);
+            yield return new WaitForSeconds(ShellStrike.WhistleLead);
 
             Flash01 = 1f;
             // The screen goes black at the moment of the hit and stays black; the flash on top of

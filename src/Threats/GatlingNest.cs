@@ -10,7 +10,7 @@ namespace GALMETO.Threats
     /// </summary>
     public class GatlingNest : MonoBehaviour
     {
-        private const int ShotBlockerMask = 257;
+        private const int ShotBlockerMask = Layers.SolidMask;
 
         [Header("Targeting")]
         [SerializeField] private float range = 55f;

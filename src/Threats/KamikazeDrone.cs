@@ -129,9 +129,9 @@ namespace GALMETO.Threats
 
                     var dir = (_lockPoint - body.position).normalized;
                     float step = diveSpeed * dt;
-                    // Layer mask 257 is layers 0 and 8. Hitting anything within one frame's step
-                    // detonates early, so the drone never passes through geometry.
-                    if (Physics.SphereCast(body.position, 0.3f, dir, out _, step, 257, QueryTriggerInteraction.Ignore) ||
+                    // Hitting anything solid within one frame's step detonates early, so the drone
+                    // never passes through geometry.
+                    if (Physics.SphereCast(body.position, 0.3f, dir, out _, step, Layers.SolidMask, QueryTriggerInteraction.Ignore) ||
                         Vector3.Distance(body.position, _lockPoint) <= step)
                     {
                         Explode();
@@ -156,11 +156,11 @@ namespace GALMETO.Threats
             // gives 0.5 s.
             if (!KillPrediction.IsInescapable(player, _lockPoint, lethalRadius, gap.magnitude / diveSpeed))
                 return;
-            // This cast uses mask 1, layer 0 only, while the dive itself casts against 257. Any
-            // layer-0 obstacle in the way keeps the kill cam off, because the blast would then
-            // happen early.
+            // This cast tests the Default layer only, while the dive itself casts against the
+            // solid mask. Any Default obstacle in the way keeps the kill cam off, because the
+            // blast would then happen early.
             if (Physics.SphereCast(body.position, 0.3f, gap.normalized, out _, gap.magnitude,
-                    1, QueryTriggerInteraction.Ignore))
+                    1 << Layers.Default, QueryTriggerInteraction.Ignore))
                 return;
             _killCam = KillCam.TryBegin(new KillShot
             {

@@ -105,7 +105,7 @@ namespace GALMETO.Threats
         {
             // A hit counts as line of sight when the first thing hit belongs to the player. Any
             // other collider on layers 0 or 8 blocks the shot.
-            return !Physics.Linecast(muzzle.position, player.AimPosition, out var hit, 257, QueryTriggerInteraction.Ignore) ||
+            return !Physics.Linecast(muzzle.position, player.AimPosition, out var hit, Layers.SolidMask, QueryTriggerInteraction.Ignore) ||
                    hit.collider.GetComponentInParent<PlayerController>() != null;
         }
 
@@ -147,7 +147,7 @@ namespace GALMETO.Threats
             if (SfxPlayer.Instance != null)
                 SfxPlayer.Instance.Play(SfxId.SniperShot, origin);
 
-            if (Physics.Raycast(origin, dir, out var hit, range * 1.5f, 257, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, dir, out var hit, range * 1.5f, Layers.SolidMask, QueryTriggerInteraction.Ignore))
             {
                 end = hit.point;
                 // This hit carries a fixed knockback of dir×6 + up×1.5 instead of the impulse
@@ -193,7 +193,7 @@ namespace GALMETO.Threats
             var end = origin + muzzle.forward * range;
             // The laser follows the muzzle, not the target, so during the lock it shows exactly
             // where the shot will go.
-            if (Physics.Raycast(origin, muzzle.forward, out var hit, range, 257, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, muzzle.forward, out var hit, range, Layers.SolidMask, QueryTriggerInteraction.Ignore))
                 end = hit.point;
             laser.SetPosition(0, origin);
             laser.SetPosition(1, end);

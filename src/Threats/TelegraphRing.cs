@@ -33,7 +33,7 @@ namespace GALMETO.Threats
             // The ray starts 1 m above and reaches 3 m, so it only finds ground within 2 m below
             // the ring. With no hit, the transform height is used.
             if (Physics.Raycast(center + Vector3.up, Vector3.down, out var hit,
-                    3f, 1, QueryTriggerInteraction.Ignore))
+                    3f, 1 << Layers.Default, QueryTriggerInteraction.Ignore))
                 center.y = hit.point.y;
             // The 5 cm lift keeps the line above the ground surface so it does not flicker into
             // it.
