@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace GALMETO
 {
     /// <summary>Project layer indices and masks.</summary>

@@ -1,5 +1,4 @@
 using GALMETO.Audio;
-using GALMETO.Player;
 using GALMETO.Threats;
 using UnityEngine;
 

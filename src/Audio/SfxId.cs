@@ -1,6 +1,3 @@
-using GALMETO.Threats;
-using UnityEngine;
-
 namespace GALMETO.Audio
 {
     public enum SfxId

@@ -1,4 +1,5 @@
 using GALMETO.Ambience;
+using GALMETO.Audio;
 using UnityEngine;
 
 namespace GALMETO.Briefing
@@ -196,12 +197,12 @@ namespace GALMETO.Briefing
             }
 
             // Voice barks at random intervals while he is talking.
-            if (Talking && Time.time >= _nextBark && GALMETO.Audio.SfxPlayer.Instance != null)
+            if (Talking && Time.time >= _nextBark && SfxPlayer.Instance != null)
             {
                 // Barks come from the head when it was found in the rig, else from an assumed
                 // mouth height of 1.7 m.
                 Vector3 mouth = _head.Valid ? _head.T.position : transform.position + Vector3.up * 1.7f;
-                GALMETO.Audio.SfxPlayer.Instance.Play(GALMETO.Audio.SfxId.VoiceBark, mouth, 0.9f, 0.18f, false);
+                SfxPlayer.Instance.Play(SfxId.VoiceBark, mouth, 0.9f, 0.18f, false);
                 _nextBark = Time.time + Random.Range(barkInterval.x, barkInterval.y);
             }
         }

@@ -1,5 +1,6 @@
 using Unity.Cinemachine;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace GALMETO.Briefing
 {
@@ -19,7 +20,7 @@ namespace GALMETO.Briefing
         // Degrees per second at full stick deflection.
         [SerializeField] private float stickSensitivity = 160f;
 
-        private UnityEngine.InputSystem.InputAction _look;
+        private InputAction _look;
 
         // A requested swing eases both axes to their targets at one angular
         // speed; look input is ignored until it arrives.
@@ -29,7 +30,7 @@ namespace GALMETO.Briefing
 
         private void Awake()
         {
-            _look = UnityEngine.InputSystem.InputSystem.actions.FindAction("Player/Look", throwIfNotFound: true);
+            _look = InputSystem.actions.FindAction("Player/Look", throwIfNotFound: true);
         }
 
         /// <summary>Glides the view to an absolute orbit angle over a duration.</summary>
@@ -49,7 +50,7 @@ namespace GALMETO.Briefing
             if (_swinging)
             {
                 // InputAxis is a struct: it is edited as a copy and written back.
-                Unity.Cinemachine.InputAxis h = orbit.HorizontalAxis;
+                InputAxis h = orbit.HorizontalAxis;
                 InputAxis v = orbit.VerticalAxis;
                 float step = _swingSpeed * Time.deltaTime;
                 // Horizontal is kept in [-180, 180) after moving by the shorter way round.
@@ -65,7 +66,7 @@ namespace GALMETO.Briefing
             Vector2 raw = _look.ReadValue<Vector2>();
             // A mouse delta already covers the frame, so only stick and keyboard input are scaled
             // by deltaTime.
-            bool pointer = _look.activeControl?.device is UnityEngine.InputSystem.Pointer;
+            bool pointer = _look.activeControl?.device is Pointer;
             Vector2 degrees = pointer
                 ? raw * mouseSensitivity
                 : raw * (stickSensitivity * Time.deltaTime);
@@ -75,7 +76,7 @@ namespace GALMETO.Briefing
         /// <summary>Orbits the camera by a yaw/pitch delta in degrees.</summary>
         public void AddLook(Vector2 degrees)
         {
-            Unity.Cinemachine.InputAxis h = orbit.HorizontalAxis;
+            InputAxis h = orbit.HorizontalAxis;
             h.Value = Mathf.Repeat(h.Value + degrees.x + 180f, 360f) - 180f;
             orbit.HorizontalAxis = h;
 

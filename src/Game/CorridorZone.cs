@@ -1,8 +1,3 @@
-using System;
-using GALMETO.Audio;
-using UnityEngine;
-using Random = UnityEngine.Random;
-
 namespace GALMETO.Game
 {
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace GALMETO.Level
 {
@@ -284,7 +285,7 @@ namespace GALMETO.Level
                     go.isStatic = true;
                     var renderer = go.GetComponent<MeshRenderer>();
                     renderer.sharedMaterial = theme.PathGround;
-                    renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                    renderer.shadowCastingMode = ShadowCastingMode.Off;
                 }
             }
         }

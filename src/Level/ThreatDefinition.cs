@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace GALMETO.Level
@@ -65,16 +66,16 @@ namespace GALMETO.Level
         private const int MaxAttempts = 24;
         private const float EdgeMargin = 1f;
 
-        public static System.Collections.Generic.List<PlacedThreat> Place(
+        public static List<PlacedThreat> Place(
             System.Random rng,
             int budget,
             float distance,
-            System.Collections.Generic.IReadOnlyList<ThreatDefinition> definitions,
+            IReadOnlyList<ThreatDefinition> definitions,
             ChunkArea area)
         {
-            var placed = new System.Collections.Generic.List<PlacedThreat>();
-            var counts = new System.Collections.Generic.Dictionary<ThreatDefinition, int>();
-            var usedCells = new System.Collections.Generic.HashSet<Vector2Int>();
+            var placed = new List<PlacedThreat>();
+            var counts = new Dictionary<ThreatDefinition, int>();
+            var usedCells = new HashSet<Vector2Int>();
 
             int remaining = budget;
             // Consecutive failed positionings; after 8 in a row the chunk stops, even with budget
@@ -82,7 +83,7 @@ namespace GALMETO.Level
             int stalls = 0;
 
             // Reused across picks: this runs for every chunk the game spawns.
-            var candidates = new System.Collections.Generic.List<ThreatDefinition>();
+            var candidates = new List<ThreatDefinition>();
 
             while (remaining > 0 && stalls < 8)
             {
@@ -144,7 +145,7 @@ namespace GALMETO.Level
 
         private static ThreatDefinition PickWeighted(
             System.Random rng,
-            System.Collections.Generic.List<ThreatDefinition> candidates,
+            List<ThreatDefinition> candidates,
             float totalWeight)
         {
             // The roll is in [0, totalWeight); if float rounding leaves it above zero after the
@@ -166,8 +167,8 @@ namespace GALMETO.Level
             System.Random rng,
             ThreatDefinition def,
             ChunkArea area,
-            System.Collections.Generic.List<PlacedThreat> placed,
-            System.Collections.Generic.HashSet<Vector2Int> usedCells,
+            List<PlacedThreat> placed,
+            HashSet<Vector2Int> usedCells,
             out PlacedThreat result)
         {
             for (int i = 0; i < MaxAttempts; i++)
@@ -229,7 +230,7 @@ namespace GALMETO.Level
             return false;
         }
 
-        private static bool IsClear(Vector3 position, float radius, System.Collections.Generic.List<PlacedThreat> placed)
+        private static bool IsClear(Vector3 position, float radius, List<PlacedThreat> placed)
         {
             foreach (var other in placed)
             {

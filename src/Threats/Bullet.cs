@@ -1,4 +1,5 @@
 using GALMETO.Game;
+using GALMETO.Player;
 using UnityEngine;
 
 namespace GALMETO.Threats
@@ -20,10 +21,10 @@ namespace GALMETO.Threats
         /// and starts the kill-cam following it. Returns false otherwise and
         /// leaves normal shot handling alone.
         /// </summary>
-        public static bool TryKillShot(UnityEngine.Vector3 origin,
-            in UnityEngine.RaycastHit hit, in DamageInfo info, float speed)
+        public static bool TryKillShot(Vector3 origin,
+            in RaycastHit hit, in DamageInfo info, float speed)
         {
-            var player = hit.collider.GetComponentInParent<GALMETO.Player.PlayerController>();
+            var player = hit.collider.GetComponentInParent<PlayerController>();
             // Only fatal hits become tracers; every other hit is left to the caller, which must
             // still apply its damage.
             if (player == null || Effects.Instance == null || KillCam.Instance == null ||
@@ -89,7 +90,7 @@ namespace GALMETO.Threats
                 fx.Play(fx.Blood, end, Quaternion.LookRotation(-toward.normalized + Vector3.up * 0.2f),
                     1f, 3f);
             // Hide the trail, then remove the tracer shortly after.
-            foreach (var trail in GetComponentsInChildren<UnityEngine.LineRenderer>())
+            foreach (var trail in GetComponentsInChildren<LineRenderer>())
                 trail.enabled = false;
             Destroy(gameObject, 0.5f);
         }

@@ -1,4 +1,3 @@
-using GALMETO.Game;
 using GALMETO.Player;
 using UnityEngine;
 

@@ -1,3 +1,4 @@
+using GALMETO.Audio;
 using GALMETO.Game;
 using GALMETO.Player;
 using UnityEngine;
@@ -213,15 +214,15 @@ namespace GALMETO.Threats
 
         private void PlayShotSound(Vector3 origin)
         {
-            if (Audio.SfxPlayer.Instance == null || Time.time < _nextBurstSound)
+            if (SfxPlayer.Instance == null || Time.time < _nextBurstSound)
             {
                 return;
             }
 
-            Audio.SfxPlayer.Instance.Play(Audio.SfxId.MgBurst, origin);
+            SfxPlayer.Instance.Play(SfxId.MgBurst, origin);
             // Re-arming at 90% of the clip length lets reports overlap slightly, so a burst has no
             // gaps.
-            _nextBurstSound = Time.time + Audio.ProceduralSfx.Duration(Audio.SfxId.MgBurst) * 0.9f;
+            _nextBurstSound = Time.time + ProceduralSfx.Duration(SfxId.MgBurst) * 0.9f;
         }
 
         private void UpdateLaser(bool on)

@@ -1,3 +1,4 @@
+using GALMETO.Game;
 using GALMETO.Player;
 using UnityEngine;
 
@@ -31,7 +32,7 @@ namespace GALMETO.Threats
         private void Update()
         {
             PlayerController player = PlayerController.Current;
-            if (player == null || player.Health.IsDead || Game.KillCam.IsPlaying || Time.time < _nextThrow)
+            if (player == null || player.Health.IsDead || KillCam.IsPlaying || Time.time < _nextThrow)
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace GALMETO.Threats
 {
@@ -20,7 +21,7 @@ namespace GALMETO.Threats
             _line.useWorldSpace = true;
             _line.positionCount = Segments;
             _line.widthMultiplier = 0.12f;
-            _line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            _line.shadowCastingMode = ShadowCastingMode.Off;
             _line.receiveShadows = false;
             // The ring is drawn once right away, so it shows correctly before the first
             // LateUpdate.

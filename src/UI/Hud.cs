@@ -1,5 +1,6 @@
 using GALMETO.Audio;
 using GALMETO.Game;
+using GALMETO.Level;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -115,7 +116,7 @@ namespace GALMETO.UI
             game.Player.Health.Damaged += _ => _damageFlash = 0.5f;
             game.MilestoneReached += ShowLiberation;
             // Set once at start, so the objective text does not follow a map change mid-run.
-            _objective.text = "Objective: " + Level.MapTexts.Get(game.Map).TargetName;
+            _objective.text = "Objective: " + MapTexts.Get(game.Map).TargetName;
         }
 
         private void ShowLiberation(string place)
@@ -186,7 +187,7 @@ namespace GALMETO.UI
                     string last = game.LastMilestone != null ? $"\nLast liberated: {game.LastMilestone}" : "";
                     _deathBody.text = DeathCauseText.Describe(game.Player.Health.Cause) + "\n" +
                         $"You advanced {stats.Distance:0} m{record}{last}\n" +
-                        $"<i>{Level.MapTexts.Get(game.Map).DeathEpitaph}</i>\n\nPress R to send the next conscript";
+                        $"<i>{MapTexts.Get(game.Map).DeathEpitaph}</i>\n\nPress R to send the next conscript";
                 }
             }
         }
