@@ -59,13 +59,13 @@ namespace GALMETO.Ambience
             var player = PlayerController.Current;
             // Falls back to the anchor when there is no player; with neither, nothing is scheduled
             // or updated, and live flashes and flares freeze.
-            var player2D = player != null ? player.transform : anchor;
-            if (player2D == null)
+            var focus = player != null ? player.transform : anchor;
+            if (focus == null)
             {
                 return;
             }
 
-            var p = player2D.position;
+            var p = focus.position;
             // The floor of 0.1 caps the stretch of the gaps at ten times their base length and
             // keeps a zero intensity from dividing by zero.
             var intensity = Mathf.Max(0.1f, Intensity);
@@ -105,11 +105,11 @@ namespace GALMETO.Ambience
                 return;
             }
 
-            var fromLeft = Random.value < 0.5f ? -1f : 1f;
+            var side = Random.value < 0.5f ? -1f : 1f;
             // Guns sit 55 to 90 units out on one side and fire across the road towards the other
             // side, rising as they go.
-            var origin = new Vector3(fromLeft * Random.Range(55f, 90f), Random.Range(0.5f, 3f), player.z + Random.Range(20f, 160f));
-            var heading = (new Vector3(-fromLeft * Random.Range(10f, 80f), Random.Range(2f, 25f), origin.z + Random.Range(-60f, 30f)) - origin).normalized;
+            var origin = new Vector3(side * Random.Range(55f, 90f), Random.Range(0.5f, 3f), player.z + Random.Range(20f, 160f));
+            var heading = (new Vector3(-side * Random.Range(10f, 80f), Random.Range(2f, 25f), origin.z + Random.Range(-60f, 30f)) - origin).normalized;
             var count = Random.Range(5, 14); // a burst per gun rather than continuous - there are far fewer sources than rounds
             for (var i = 0; i < count; i++)
             {

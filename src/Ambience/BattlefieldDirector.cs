@@ -292,8 +292,8 @@ namespace GALMETO.Ambience
                     z + i * Range(12f, 16f));
                 AmbientTank tank = Instantiate(prefab, at,
                     Quaternion.Euler(0f, travelsAway ? 0f : 180f, 0f));
-                bool flies = _rng.NextDouble() < profile.TankHitChance;
-                tank.Init(speed, flies ? Range(6f, 20f) : 0f);
+                bool knockedOut = _rng.NextDouble() < profile.TankHitChance;
+                tank.Init(speed, knockedOut ? Range(6f, 20f) : 0f);
                 _tanks.Add(tank);
             }
         }

@@ -39,8 +39,8 @@ namespace GALMETO.Ambience
             _foreL = Find("Elbow_L"); _foreR = Find("Elbow_R");
 
             // Elbows are optional here; they are checked again before posing.
-            _valid = (bool)_thighL.T && (bool)_thighR.T && (bool)_shinL.T && (bool)_shinR.T
-                     && (bool)_armL.T && (bool)_armR.T;
+            _valid = _thighL.Valid && _thighR.Valid && _shinL.Valid && _shinR.Valid
+                     && _armL.Valid && _armR.Valid;
             _phase = Random.value * Mathf.PI * 2f;
         }
 
@@ -81,8 +81,8 @@ namespace GALMETO.Ambience
             _armL.Set(transform, armL, armDrop, 0f);
             _armR.Set(transform, armR, -armDrop, 0f);
 
-            if (_foreL.T) _foreL.Set(transform, armL - elbowBend, armDrop, 0f);
-            if (_foreR.T) _foreR.Set(transform, armR - elbowBend, -armDrop, 0f);
+            if (_foreL.Valid) _foreL.Set(transform, armL - elbowBend, armDrop, 0f);
+            if (_foreR.Valid) _foreR.Set(transform, armR - elbowBend, -armDrop, 0f);
 
             // The body lifts twice per cycle, once per footfall, by up to bob metres.
             transform.localPosition = _restLocalPos + Vector3.up * (Mathf.Abs(c) * bob);

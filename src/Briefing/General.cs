@@ -241,18 +241,18 @@ namespace GALMETO.Briefing
             float swing = ArmSwing * stride * moving;
 
             bool gesturing;
-            ArmPose pushUp = GesturePose(out gesturing);
+            ArmPose right = GesturePose(out gesturing);
             // The swing is subtracted from the gesturing arm but added to the other, so the two
             // swing in opposite directions; a gesture holds the arm still.
-            if (!gesturing) pushUp.Pitch -= swing;
-            ArmPose stay = Rest;
-            stay.Pitch += swing;
-            if (_gesture == Gesture.Fist && gesturing) stay = new ArmPose(-20f, 75f, -95f); // the left arm comes up for the fist too
+            if (!gesturing) right.Pitch -= swing;
+            ArmPose left = Rest;
+            left.Pitch += swing;
+            if (_gesture == Gesture.Fist && gesturing) left = new ArmPose(-20f, 75f, -95f); // the left arm comes up for the fist too
 
             // Both arms ease toward their poses at the same rate.
             float t = 1f - Mathf.Exp(-UnfoldRate * dt);
-            _left = ArmPose.Lerp(_left, stay, t);
-            _right = ArmPose.Lerp(_right, pushUp, t);
+            _left = ArmPose.Lerp(_left, left, t);
+            _right = ArmPose.Lerp(_right, right, t);
 
             _armL.Set(model, _left.Pitch, _left.Roll, 0f);
             _foreL.Set(model, _left.Fore, _left.Roll, 0f);

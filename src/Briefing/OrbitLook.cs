@@ -39,8 +39,8 @@ namespace GALMETO.Briefing
             _swingTarget = view;
             // The swing speed comes from the larger of the two gaps, so both axes arrive together;
             // a zero duration is treated as 0.01 s.
-            float ground = Mathf.Abs(Mathf.DeltaAngle(orbit.HorizontalAxis.Value, view.x));
-            _swingSpeed = Mathf.Max(ground, Mathf.Abs(orbit.VerticalAxis.Value - view.y))
+            float horizontal = Mathf.Abs(Mathf.DeltaAngle(orbit.HorizontalAxis.Value, view.x));
+            _swingSpeed = Mathf.Max(horizontal, Mathf.Abs(orbit.VerticalAxis.Value - view.y))
                 / Mathf.Max(0.01f, duration);
             _swinging = true;
         }

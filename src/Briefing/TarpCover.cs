@@ -60,7 +60,7 @@ namespace GALMETO.Briefing
                         vertices.Add(new Vector3(hoop.x * (halfWidth - droop), baseY + hoop.y * (height - droop), z));
                         // These are ellipse-gradient normals, (x/a, y/b) normalized; the inner
                         // side uses their negation.
-                        normals.Add((new Vector3(hoop.x / halfWidth, hoop.y / height, 0f)).normalized * sign);
+                        normals.Add(new Vector3(hoop.x / halfWidth, hoop.y / height, 0f).normalized * sign);
                         // The texture repeats three times around the arch and twice along the bed.
                         uvs.Add(new Vector2(t * 3f, lengthT * 2f));
                     }

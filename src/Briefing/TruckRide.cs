@@ -352,11 +352,11 @@ namespace GALMETO.Briefing
 
             // Two listeners while the run scene is additive: this scene's on top of Main's own.
             // Mute this scene's before activation.
-            var mine = gameObject.scene;
+            var rideScene = gameObject.scene;
             // Listeners must be off before activation, or Main's listener would come up next to
             // this scene's.
             foreach (var l in FindObjectsByType<AudioListener>())
-                if (l.gameObject.scene == mine) l.enabled = false;
+                if (l.gameObject.scene == rideScene) l.enabled = false;
 
             _load.allowSceneActivation = true;
             while (!_load.isDone) yield return null;

@@ -136,7 +136,7 @@ namespace GALMETO.Game
                     SceneManager.MoveGameObjectToScene(body.gameObject, gameObject.scene);
                     // The push is random in the horizontal plane, up to 1.5 m/s, plus one
                     // downward, applied at one metre above the spot.
-                    body.Kill((Random.onUnitSphere.Flat() * 1.5f + Vector3.down), spot.position + Vector3.up);
+                    body.Kill(Random.onUnitSphere.Flat() * 1.5f + Vector3.down, spot.position + Vector3.up);
                 }
             }
         }

@@ -208,7 +208,7 @@ namespace GALMETO.Level
                         break;
                     }
 
-                    default: // Free
+                    default: // Ground
                     {
                         float x = Range(rng, -area.HalfWidth + EdgeMargin, area.HalfWidth - EdgeMargin);
                         float z = Range(rng, area.StartZ + EdgeMargin, area.StartZ + area.Length - EdgeMargin);

@@ -31,7 +31,7 @@ namespace GALMETO.Threats
             // Inside lethalRadius the damage is a flat 1000, well above maxDamage. Beyond it,
             // damage falls linearly to 15% at the rim. With radius 5, lethal 2.2, max 75 and dist
             // 3.6, t = 0.5 and damage is about 43.
-            float falloff = dist <= lethalRadius
+            float damage = dist <= lethalRadius
                 ? 1000f
                 : Mathf.Lerp(maxDamage, maxDamage * 0.15f, (dist - lethalRadius) / Mathf.Max(0.01f, radius - lethalRadius));
 
@@ -42,7 +42,7 @@ namespace GALMETO.Threats
             Vector3 kick = new Vector3(offset.x, 0f, offset.z).normalized * (14f * blastShare)
                            + Vector3.up * (6f * blastShare);
 
-            player.Health.TakeDamage(new DamageInfo(falloff, cause, position, kick, source));
+            player.Health.TakeDamage(new DamageInfo(damage, cause, position, kick, source));
         }
     }
 }

@@ -184,12 +184,11 @@ namespace GALMETO.Threats
                 to = hit.point;
                 // A round that would kill the player hands over to the kill cam, which starts
                 // at the muzzle.
-                Vector3 origin = from;
                 var killing = new DamageInfo(damage, DeathCause.Gunfire, hit.point,
                     direction * 3f + Vector3.up, this);
                 // When the kill cam takes the round, this returns early, with no tracer and no
                 // direct damage here.
-                if (Bullet.TryKillShot(origin, in hit, in killing, killShotSpeed))
+                if (Bullet.TryKillShot(from, in hit, in killing, killShotSpeed))
                 {
                     PlayShotSound(from);
                     return;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace GALMETO.UI
@@ -103,15 +104,15 @@ namespace GALMETO.UI
         }
 
         public static Button MakeButton(Transform parent, Font font, string label,
-            Vector2 anchorPoint, Vector2 pos, Vector2 size, UnityEngine.Events.UnityAction onClick)
+            Vector2 anchorPoint, Vector2 pos, Vector2 size, UnityAction onClick)
         {
             // The label doubles as the GameObject name.
-            var go = MakeImage(parent, label, Color.white, anchorPoint, anchorPoint);
-            var rect = (RectTransform)go.transform;
+            var image = MakeImage(parent, label, Color.white, anchorPoint, anchorPoint);
+            var rect = (RectTransform)image.transform;
             rect.pivot = new Vector2(0.5f, 0.5f);
             rect.anchoredPosition = pos;
             rect.sizeDelta = size;
-            var button = go.gameObject.AddComponent<Button>();
+            var button = image.gameObject.AddComponent<Button>();
             var colors = button.colors;
             colors.normalColor = new Color(0.25f, 0.06f, 0.05f, 0.85f);
             colors.highlightedColor = new Color(0.7f, 0.1f, 0.07f, 0.95f);
@@ -122,7 +123,7 @@ namespace GALMETO.UI
             colors.colorMultiplier = 1f;
             button.colors = colors;
             button.onClick.AddListener(onClick);
-            var text = MakeText(go.transform, font, "Label", 40, TextAnchor.MiddleCenter,
+            var text = MakeText(image.transform, font, "Label", 40, TextAnchor.MiddleCenter,
                 new Vector2(0.5f, 0.5f), Vector2.zero, size);
             text.text = label;
             text.color = new Color(0.98f, 0.9f, 0.7f);
