@@ -228,7 +228,8 @@ namespace GALMETO.Tests
             Assert.Contains("Objective: " + MapTexts.Get(map).TargetName, Play.Screen);
             Until(() => !Play.Find<ArrivalIntro>().IsPlaying, 12f);
 
-            // Run, then desert sideways past the lethal edge.
+            // Run, then desert sideways past the lethal edge, with no cover in the way.
+            Play.ClearCover();
             Play.Do("hold w", "wait 1", "release w", "hold d", "wait 4", "release d");
             Until(() => Play.Screen.Contains("Press R"), 8f);
             Assert.Contains("Shot for desertion", Play.Screen);

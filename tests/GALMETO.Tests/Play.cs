@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using GALMETO.Ambience;
 using GALMETO.Core;
 using GALMETO.Game;
 using GALMETO.Level;
@@ -39,7 +40,14 @@ namespace GALMETO.Tests
             UnityEngine.Random.InitState(seed);
             Engine.Boot(typeof(Layers).Assembly, Program.BuildScenes, "Main");
             SceneBootstrap.Wire(Find<ChunkSpawner>(), "seed", seed);
+            SceneBootstrap.Wire(Find<BattlefieldDirector>(), "_rng", new System.Random(seed));
             Engine.Frame();
+            ClearCover();
+        }
+
+        /// <summary>Removes the solid props' colliders from the streamed level.</summary>
+        public static void ClearCover()
+        {
             foreach (var collider in Object.FindObjectsByType<Collider>().Where(c => c.name == "Mesh"))
             {
                 Object.DestroyImmediate(collider);
