@@ -3,8 +3,9 @@ using UnityEngine;
 namespace GALMETO.Game
 {
     /// <summary>
-    /// A struck shot: the figure that was hit, what hit it, and the camera
-    /// offsets (back, height, side) used to frame it.
+    /// A certain kill to film: the killer the camera follows, the source
+    /// allowed to land the kill, and the camera offsets (back, height, side)
+    /// used to frame it.
     /// </summary>
     public struct KillShot
     {

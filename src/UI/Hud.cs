@@ -66,7 +66,7 @@ namespace GALMETO.UI
                 new Vector2(0, 1), new Vector2(40, -158), new Vector2(900, 40));
             _objective.color = new Color(0.95f, 0.78f, 0.3f, 0.9f);
 
-            // Liberation toast, top-center: shows reaching each quarter & the finish.
+            // Liberation toast, top-center: shows each milestone reached.
             var toastHost = UiFactory.MakeImage(gauges, "Toast", Color.clear,
                 new Vector2(0.5f, 0.8f), new Vector2(0.5f, 0.8f));
             toastHost.raycastTarget = false;
